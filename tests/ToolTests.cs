@@ -148,6 +148,24 @@ namespace MissingUserPermissions.Tests
             Assert.Equal(new[] { @"CONTOSO\bo" }, Members(tool, "Members"));
         }
 
+        // The subweb is renamed from sub to team between the runs, its groups with it; the compare matches it by id.
+        [Fact]
+        public void ComparesWebRenamedBetweenRuns()
+        {
+            var farm = Farm.Replace("""<Group Name="Members">""", """<Group Name="sub Readers"><User LoginName="CONTOSO\ann" /></Group><Group Name="sub Members">""");
+            var tool = new Tool(farm);
+            tool.Run(Tool.SharePoint2007, "1", "1");
+            tool.WriteFarm(farm.Replace("one/sub", "one/team").Replace("""<Group Name="sub Readers"><User LoginName="CONTOSO\ann" /></Group>""", "")
+                .Replace("""<Group Name="sub Members"><User LoginName="CONTOSO\bo" /></Group>""", """<Group Name="team Members" />"""));
+            tool.Run(Tool.SharePoint2013, "2", "1");
+
+            var output = tool.Run(Tool.SharePoint2013, "3", "yes");
+
+            Assert.Equal(new[] { @"CONTOSO\bo" }, UserNames(Load(tool, "CompareResults.xml"), "http://a/sites/one/team", "team Members"));
+            Assert.Equal(new[] { @"CONTOSO\bo" }, Members(tool, "team Members"));
+            Assert.Contains("Group 'sub Readers' cannot be found for site 'http://a/sites/one/team'", output);
+        }
+
         [Fact]
         public void AddsMissingUsersAndReportsUnknownOnes()
         {

@@ -195,6 +195,7 @@ namespace MissingUserPermission_2007
                                 foreach (SPSite site in contentDb.Sites)
                                 {
                                     documentSiteCollection(site.Url);
+                                    site.Dispose();
                                 }
                             }
                         }
@@ -212,6 +213,7 @@ namespace MissingUserPermission_2007
                 foreach (SPSite site in webApp.Sites)
                 {
                     documentSiteCollection(site.Url);
+                    site.Dispose();
                 }
             });
         }

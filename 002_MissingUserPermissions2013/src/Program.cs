@@ -208,7 +208,7 @@ namespace MissingUserPermissions
                                 //lets compare with url
                                 if (site.Url.ToLower() != beforeSite.Url.ToLower())
                                 {
-                                    beforeSite = beforeClaims.sites.Where(s => s.Url == site.Url).FirstOrDefault();
+                                    beforeSite = beforeClaims.sites.Where(s => s.Url == site.Url).FirstOrDefault() ?? beforeSite;
                                     beforeGroup = beforeSite.Groups.Where(g => g.Name.ToLower() == group.Name.ToLower()).FirstOrDefault();
                                 }
                                 if (beforeSite.Url.ToLower() != site.Url.ToLower())
@@ -244,7 +244,7 @@ namespace MissingUserPermissions
                             }
                             //check user if they exist.
                             var missingGroup = new Group();
-                            if (useTitle)
+                            if (useTitle && beforeGroup != null)
                                 missingGroup.Name = beforeGroup.Name;
                             else
                                 missingGroup.Name = group.Name;
@@ -269,7 +269,7 @@ namespace MissingUserPermissions
                                 {
                                     var addSite = new Site();
                                     addSite.SiteId = site.SiteId;
-                                    addSite.Url = site.Url;
+                                    addSite.Url = beforeSite.Url;
                                     addSite.Groups = new List<Group>();
                                     addSite.Groups.Add(missingGroup);
                                     missingList.sites.Add(addSite);
@@ -493,7 +493,10 @@ namespace MissingUserPermissions
                         {
                             if(db.Name == dbName){
                                 foreach (SPSite site in db.Sites)
+                                {
                                     documentSiteCollection(site.Url);
+                                    site.Dispose();
+                                }
                             }	
                             
                         }
@@ -508,7 +511,10 @@ namespace MissingUserPermissions
             {
                 var wa = SPWebApplication.Lookup(new Uri(webAppUrl));
                 foreach (SPSite site in wa.Sites)
+                {
                     documentSiteCollection(site.Url);
+                    site.Dispose();
+                }
             }));
         }
 
