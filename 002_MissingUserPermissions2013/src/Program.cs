@@ -186,11 +186,11 @@ namespace MissingUserPermissions
 
         private static void compareUserPermissions()
         {
-            var beforeClaims = deserializeResult("PermissionAfterClaims.xml");
-            var afterClaims = deserializeResult("PermissionBeforeClaims.xml");
+            var afterClaims = deserializeResult("PermissionAfterClaims.xml");
+            var beforeClaims = deserializeResult("PermissionBeforeClaims.xml");
             var useTitle = false;
             var missingList = new Permissions();
-            foreach (var site in afterClaims.sites)
+            foreach (var site in beforeClaims.sites)
             {
                 foreach (var group in site.Groups)
                 {
@@ -198,31 +198,31 @@ namespace MissingUserPermissions
                     try
                     {
                         //get site by id
-                        var beforeSite = beforeClaims.sites.Where(s => s.SiteId == site.SiteId).FirstOrDefault();
-                        if (beforeSite != null)
+                        var afterSite = afterClaims.sites.Where(s => s.SiteId == site.SiteId).FirstOrDefault();
+                        if (afterSite != null)
                         {
                             //check if group exists
-                            var beforeGroup = beforeSite.Groups.Where(g => g.Name.ToLower() == group.Name.ToLower()).FirstOrDefault();
-                            if (beforeGroup == null)
+                            var afterGroup = afterSite.Groups.Where(g => g.Name.ToLower() == group.Name.ToLower()).FirstOrDefault();
+                            if (afterGroup == null)
                             {//site title maybe changed
                                 //lets compare with url
-                                if (site.Url.ToLower() != beforeSite.Url.ToLower())
+                                if (site.Url.ToLower() != afterSite.Url.ToLower())
                                 {
-                                    beforeSite = beforeClaims.sites.Where(s => s.Url == site.Url).FirstOrDefault() ?? beforeSite;
-                                    beforeGroup = beforeSite.Groups.Where(g => g.Name.ToLower() == group.Name.ToLower()).FirstOrDefault();
+                                    afterSite = afterClaims.sites.Where(s => s.Url == site.Url).FirstOrDefault() ?? afterSite;
+                                    afterGroup = afterSite.Groups.Where(g => g.Name.ToLower() == group.Name.ToLower()).FirstOrDefault();
                                 }
-                                if (beforeSite.Url.ToLower() != site.Url.ToLower())
+                                if (afterSite.Url.ToLower() != site.Url.ToLower())
                                 {// site title has been changed
                                     //this would cause the group name changes aswell. comparison only with siteurl.
                                     //lets replace sitetitle from the url and compare group names again.
-                                    var siteTitleAfter = beforeSite.Url.Substring(beforeSite.Url.LastIndexOf("/") + 1);
+                                    var siteTitleAfter = afterSite.Url.Substring(afterSite.Url.LastIndexOf("/") + 1);
                                     var siteTitleBefore = site.Url.Substring(site.Url.LastIndexOf("/") + 1);
-                                    Console.WriteLine("site has been renamed " + beforeSite.Url);
+                                    Console.WriteLine("site has been renamed " + afterSite.Url);
                                     useTitle = true;
-                                    beforeGroup = beforeSite.Groups.Where(g => g.Name.ToLower() == group.Name.ToLower().Replace(siteTitleBefore, siteTitleAfter)).FirstOrDefault();
+                                    afterGroup = afterSite.Groups.Where(g => g.Name.ToLower() == group.Name.ToLower().Replace(siteTitleBefore, siteTitleAfter)).FirstOrDefault();
                                 }
                             }
-                            if (beforeGroup == null && !useTitle)
+                            if (afterGroup == null && !useTitle)
                             {
                                 //whole group is missing on site - add it
                                 if (missingList.sites == null)
@@ -244,18 +244,18 @@ namespace MissingUserPermissions
                             }
                             //check user if they exist.
                             var missingGroup = new Group();
-                            if (useTitle && beforeGroup != null)
-                                missingGroup.Name = beforeGroup.Name;
+                            if (useTitle && afterGroup != null)
+                                missingGroup.Name = afterGroup.Name;
                             else
                                 missingGroup.Name = group.Name;
                             missingGroup.UserNames = new List<string>();
                             foreach (var u in group.UserNames)
                             {
-                                if (beforeGroup != null && !beforeGroup.UserNames.Contains(u, StringComparer.InvariantCultureIgnoreCase))
+                                if (afterGroup != null && !afterGroup.UserNames.Contains(u, StringComparer.InvariantCultureIgnoreCase))
                                 {
                                     missingGroup.UserNames.Add(u);
                                 }
-                                else if (beforeGroup == null)
+                                else if (afterGroup == null)
                                 {
                                     missingGroup.UserNames.Add(u);
                                 }
@@ -269,7 +269,7 @@ namespace MissingUserPermissions
                                 {
                                     var addSite = new Site();
                                     addSite.SiteId = site.SiteId;
-                                    addSite.Url = beforeSite.Url;
+                                    addSite.Url = afterSite.Url;
                                     addSite.Groups = new List<Group>();
                                     addSite.Groups.Add(missingGroup);
                                     missingList.sites.Add(addSite);
