@@ -100,7 +100,7 @@ namespace MissingUserPermission_2007
                             {
                                 if (PermissionMask.sites == null) PermissionMask.sites = new List<Entities.Site>();
 
-                                recursive(site.RootWeb);
+                                documentWeb(site.RootWeb);
                             }
                             else
                                 throw new Exception("Site can not be found. Please ensure this site exists");
@@ -116,7 +116,7 @@ namespace MissingUserPermission_2007
             }
         }
 
-        private static void recursive(SPWeb web)
+        private static void documentWeb(SPWeb web)
         {
             Site site = new Site();
             site.SiteId = web.ID;
@@ -129,7 +129,7 @@ namespace MissingUserPermission_2007
             {
                 foreach (SPWeb childWeb in web.Webs)
                 {
-                    recursive(childWeb);
+                    documentWeb(childWeb);
                 }
             }
 
@@ -149,10 +149,10 @@ namespace MissingUserPermission_2007
         private static Permissions deserializeResult(String fileName)
         {
             Permissions permissions = new Permissions();
-            using (StreamReader writer = new StreamReader(fileName))
+            using (StreamReader reader = new StreamReader(fileName))
             {
                 XmlSerializer serializer = new XmlSerializer(PermissionMask.GetType());
-                permissions = (Permissions)serializer.Deserialize(writer);
+                permissions = (Permissions)serializer.Deserialize(reader);
             }
 
             return permissions;

@@ -34,7 +34,7 @@ namespace MissingUserPermissions
                         documentUserPermissionsBeforeClaims();
                         break;
                     case "2":
-                        documentUserPermissionAfterClaims();
+                        documentUserPermissionsAfterClaims();
                         break;
                     case "3":
                         compareUserPermissions();
@@ -65,8 +65,8 @@ namespace MissingUserPermissions
 
         private static void addMissingUsers()
         {
-            var resulsts = deserializeResult("CompareResults.xml");
-            foreach (var site in resulsts.sites)
+            var results = deserializeResult("CompareResults.xml");
+            foreach (var site in results.sites)
             {
                 SPSecurity.RunWithElevatedPrivileges(delegate
                 {
@@ -99,8 +99,8 @@ namespace MissingUserPermissions
                                                 SPClaim spclaim = cm.ConvertIdentifierToClaim(u, SPIdentifierTypes.WindowsSamAccountName);
                                                 var spuser = web.EnsureUser(spclaim.Value);
                                                 //check if group has user already
-                                                var uG = spuser.Groups.Cast<SPGroup>().Any(g => g.ID == exGrp.ID);
-                                                if (!uG)
+                                                var isMember = spuser.Groups.Cast<SPGroup>().Any(g => g.ID == exGrp.ID);
+                                                if (!isMember)
                                                     exGrp.AddUser(spuser);
                                             }
                                             catch (Exception ex)
@@ -135,7 +135,7 @@ namespace MissingUserPermissions
             }
         }
 
-        private static void documentUserPermissionAfterClaims()
+        private static void documentUserPermissionsAfterClaims()
         {
             ConvertClaims = true;
             try
@@ -450,7 +450,7 @@ namespace MissingUserPermissions
                                     throw new Exception("Site can not be found. Please ensure this site exists");
                                 if (PermissionMask.sites == null)
                                     PermissionMask.sites = new List<Site>();
-                                recursive(site.RootWeb);
+                                documentWeb(site.RootWeb);
                             }
                         });
                     SPSecurity.RunWithElevatedPrivileges(ctr);
@@ -464,7 +464,7 @@ namespace MissingUserPermissions
             }
         }
 
-        private static void recursive(SPWeb web)
+        private static void documentWeb(SPWeb web)
         {
             var newsite = new Site();
             newsite.SiteId = web.ID;
@@ -474,7 +474,7 @@ namespace MissingUserPermissions
             if (web.Webs.Count > 0)
                 foreach (SPWeb subWeb in web.Webs)
                 {
-                    recursive(subWeb);
+                    documentWeb(subWeb);
                 }
             if (web != null)
                 web.Dispose();
@@ -484,8 +484,8 @@ namespace MissingUserPermissions
         {
             SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(delegate
             {
-                var sites = new SPWebServiceCollection(SPFarm.Local);
-                foreach (SPWebService ws in sites)
+                var spWebAppServices = new SPWebServiceCollection(SPFarm.Local);
+                foreach (SPWebService ws in spWebAppServices)
                 {
                     foreach (SPWebApplication wa in ws.WebApplications)
                     {
@@ -522,8 +522,8 @@ namespace MissingUserPermissions
         {
             SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(delegate
             {
-                var sites = new SPWebServiceCollection(SPFarm.Local);
-                foreach (SPWebService ws in sites)
+                var spWebAppServices = new SPWebServiceCollection(SPFarm.Local);
+                foreach (SPWebService ws in spWebAppServices)
                 {
                     foreach (SPWebApplication wa in ws.WebApplications)
                     {
