@@ -436,24 +436,21 @@ namespace MissingUserPermissions
 
         private static void documentSiteCollection(string siteCollection)
         {
-            SPSecurity.CodeToRunElevated ctr = null;
             try
             {
                 if (!string.IsNullOrEmpty(siteCollection))
                 {
-                    if (ctr == null)
-                        ctr = new SPSecurity.CodeToRunElevated(delegate
+                    SPSecurity.RunWithElevatedPrivileges(delegate
+                    {
+                        using (var site = new SPSite(siteCollection))
                         {
-                            using (var site = new SPSite(siteCollection))
-                            {
-                                if (site == null)
-                                    throw new Exception("Site can not be found. Please ensure this site exists");
-                                if (PermissionMask.sites == null)
-                                    PermissionMask.sites = new List<Site>();
-                                documentWeb(site.RootWeb);
-                            }
-                        });
-                    SPSecurity.RunWithElevatedPrivileges(ctr);
+                            if (site == null)
+                                throw new Exception("Site can not be found. Please ensure this site exists");
+                            if (PermissionMask.sites == null)
+                                PermissionMask.sites = new List<Site>();
+                            documentWeb(site.RootWeb);
+                        }
+                    });
                 }
                 else
                     throw new Exception("no siteCollection url entered. Please restart.");
@@ -470,7 +467,7 @@ namespace MissingUserPermissions
             newsite.SiteId = web.ID;
             newsite.Url = web.Url;
             newsite.Groups = getAllGroupsWithUsersFromWeb(web);
-            Program.PermissionMask.sites.Add(newsite);
+            PermissionMask.sites.Add(newsite);
             if (web.Webs.Count > 0)
                 foreach (SPWeb subWeb in web.Webs)
                 {
@@ -482,7 +479,7 @@ namespace MissingUserPermissions
 
         private static void documentDatabase(string dbName)
         {
-            SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(delegate
+            SPSecurity.RunWithElevatedPrivileges(delegate
             {
                 var spWebAppServices = new SPWebServiceCollection(SPFarm.Local);
                 foreach (SPWebService ws in spWebAppServices)
@@ -502,12 +499,12 @@ namespace MissingUserPermissions
                         }
                     }
                 }
-            }));
+            });
         }
 
         private static void documentWebApplication(string webAppUrl)
         {
-            SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(delegate
+            SPSecurity.RunWithElevatedPrivileges(delegate
             {
                 var wa = SPWebApplication.Lookup(new Uri(webAppUrl));
                 foreach (SPSite site in wa.Sites)
@@ -515,12 +512,12 @@ namespace MissingUserPermissions
                     documentSiteCollection(site.Url);
                     site.Dispose();
                 }
-            }));
+            });
         }
 
         private static void documentWholeFarm()
         {
-            SPSecurity.RunWithElevatedPrivileges(new SPSecurity.CodeToRunElevated(delegate
+            SPSecurity.RunWithElevatedPrivileges(delegate
             {
                 var spWebAppServices = new SPWebServiceCollection(SPFarm.Local);
                 foreach (SPWebService ws in spWebAppServices)
@@ -531,7 +528,7 @@ namespace MissingUserPermissions
                     }
                 }
 
-            }));
+            });
         }
     }
 }
